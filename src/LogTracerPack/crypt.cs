@@ -73,9 +73,10 @@ namespace LogTracerPack
                 RijndaelManaged encryption = new RijndaelManaged();
                 MemoryStream memstrm = new MemoryStream(byts);
                 CryptoStream cstrm = new CryptoStream(memstrm, encryption.CreateDecryptor(keyb, ivb), CryptoStreamMode.Read);
+                int len = 0, read;
                 try
                 {
-                    cstrm.Read(data, 0, data.Length);
+                    while ((read = cstrm.Read(data, len, data.Length - len)) > 0) len += read;
 
                 }
                 catch (Exception)
@@ -89,7 +90,7 @@ namespace LogTracerPack
                 }
                 StringBuilder st = new StringBuilder();
                 int n;
-                for (n = 0; n < data.Length; n++)
+                for (n = 0; n < len; n++)
                     st.Append((char)data[n]);
                 return st.ToString();
             }

@@ -56,7 +56,7 @@ namespace LogTracerPack
 		
 		private void SvuotaCoda() {
 		
-			try {
+			lock(myQ) try {
 				
 				if(myQ.Count>0) {
 					StreamWriter logwriter = new StreamWriter(_log_trace_file, true, System.Text.Encoding.UTF8);
@@ -115,7 +115,7 @@ namespace LogTracerPack
    
 
 
-        		myQ.Enqueue(sMessage);
+        		lock(myQ) myQ.Enqueue(sMessage);
         		
         	}
         }
@@ -201,7 +201,7 @@ namespace LogTracerPack
 	       				else {
 	       					System.IO.FileInfo fiBK = new System.IO.FileInfo(_log_trace_file);
 							double bytes = ConvertBytesToMegabytes(fiBK.Length);
-							string log_trace_folder = Path.GetDirectoryName(_log_trace_file);
+							string log_trace_folder = Path.GetDirectoryName(Path.GetFullPath(_log_trace_file));
 							string log_trace_filename = Path.GetFileNameWithoutExtension(_log_trace_file);
 							string log_trace_extension = Path.GetExtension(_log_trace_file);
 							
