@@ -37,12 +37,8 @@ public class LogTracerTests
 		Assert.Matches(@"^[^\[].*:\d{1,3} : plain$", lines[1]);
 		Assert.Matches(@"^\[T\] .+:\d{1,3} : typed$", lines[2]);
 		Assert.Equal("[T] : bare", lines[3]);
-		for (int i = 4; i < 8; i++)
-		{
-			string kind = lines[i].Substring(1, lines[i].IndexOf(']') - 1);
-			Assert.Matches(@"^\[" + kind + @"\] .+:\d{1,3} : " + kind + "$", lines[i]);
-		}
-		Assert.Equal(new[] { "WARN", "ERR", "START", "STOP" }, lines.Skip(4).Take(4).Select(l => l.Substring(l.LastIndexOf(' ') + 1)));
+		string[] kinds = { "WARN", "ERR", "START", "STOP" };
+		for (int i = 0; i < 4; i++) Assert.Matches($@"^\[{kinds[i]}\] .+:\d{{1,3}} : {kinds[i]}$", lines[i + 4]);
 		Assert.Equal("", lines[8]);
 	}
 
