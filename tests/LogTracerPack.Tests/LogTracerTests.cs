@@ -120,22 +120,19 @@ public class LogTracerTests
 	{
 		string cwd = Directory.GetCurrentDirectory();
 		string big = new string('x', 1_300_000) + "\n";
+		void WriteOld(string name) { File.WriteAllText(name, "old\n"); File.SetLastWriteTime(name, DateTime.Now.AddDays(-30)); }
 		Directory.SetCurrentDirectory(dir);
 		try
 		{
 			File.WriteAllText("svc.log", big);
-			foreach (string old in new[] { "svc_old.log", "other.log" })
-			{
-				File.WriteAllText(old, "old\n");
-				File.SetLastWriteTime(old, DateTime.Now.AddDays(-30));
-			}
+			WriteOld("svc_old.log");
+			WriteOld("other.log");
 			new LogTracer("svc.log", true, false, "", false, 1, 7).StopLog();
 			Assert.Matches(@"^svc_\d{14}\.log$", Path.GetFileName(Assert.Single(Directory.GetFiles(".", "svc*.log"))));
 			Assert.True(File.Exists("other.log"));
 
 			File.WriteAllText("svc.log", big);
-			File.WriteAllText("svc_old.log", "old\n");
-			File.SetLastWriteTime("svc_old.log", DateTime.Now.AddDays(-30));
+			WriteOld("svc_old.log");
 			var kept = new LogTracer("svc.log", true, false, "", false, 0, 0);
 			kept.Trace("appended", "", false);
 			kept.StopLog();
