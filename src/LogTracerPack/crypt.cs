@@ -41,7 +41,7 @@ namespace LogTracerPack
 
             keyb = LoadKey();
 
-            byte[] byts = System.Text.Encoding.ASCII.GetBytes(src.ToCharArray());
+            byte[] byts = System.Text.Encoding.UTF8.GetBytes(src.ToCharArray());
 
             byte[] Result = new byte[0];
 
@@ -89,9 +89,7 @@ namespace LogTracerPack
                     cstrm.Close();
                 }
                 StringBuilder st = new StringBuilder();
-                int n;
-                for (n = 0; n < len; n++)
-                    st.Append((char)data[n]);
+                st.Append(System.Text.Encoding.UTF8.GetString(data, 0, len));
                 return st.ToString();
             }
             else

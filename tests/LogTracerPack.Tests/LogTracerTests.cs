@@ -89,11 +89,11 @@ public class LogTracerTests
 	{
 		string file = Path.Combine(dir, "secret.log");
 		var lt = new LogTracer(file, true, false, "secret");
-		lt.Trace_Information("password changed for user anna");
+		lt.Trace_Information("password changed for user Zoë");
 		lt.StopLog();
 		string line = Assert.Single(File.ReadAllLines(file));
-		Assert.DoesNotContain("anna", line);
-		Assert.Matches(@"^\[INFO\] .+:\d{1,3} : password changed for user anna$", new Crypt("secret").DecryptString(line));
+		Assert.DoesNotContain("password", line);
+		Assert.Matches(@"^\[INFO\] .+:\d{1,3} : password changed for user Zoë$", new Crypt("secret").DecryptString(line));
 	}
 
 	[Fact]
