@@ -88,9 +88,7 @@ namespace LogTracerPack
                     memstrm.Close();
                     cstrm.Close();
                 }
-                StringBuilder st = new StringBuilder();
-                st.Append(System.Text.Encoding.UTF8.GetString(data, 0, len));
-                return st.ToString();
+                return System.Text.Encoding.UTF8.GetString(data, 0, len);
             }
             else
                 return src;
