@@ -168,22 +168,22 @@ namespace LogTracerPack
 		    switch (howtocompare.ToLower())
 		    {
 		        case "year":
-		            diff = Convert.ToDouble(TS.TotalDays / 365);
+		            diff = TS.TotalDays / 365;
 		            break;
 		        case "month":
-		            diff = Convert.ToDouble(TS.TotalDays / 365 * 12);
+		            diff = TS.TotalDays / 365 * 12;
 		            break;
 		        case "day":
-		            diff = Convert.ToDouble(TS.TotalDays);
+		            diff = TS.TotalDays;
 		            break;
 		        case "hour":
-		            diff = Convert.ToDouble(TS.TotalHours);
+		            diff = TS.TotalHours;
 		            break;
 		        case "minute":
-		            diff = Convert.ToDouble(TS.TotalMinutes);
+		            diff = TS.TotalMinutes;
 		            break;
 		        case "second":
-		            diff = Convert.ToDouble(TS.TotalSeconds);
+		            diff = TS.TotalSeconds;
 		            break;
 		    }
 		    return diff;
