@@ -200,13 +200,13 @@ namespace LogTracerPack
 	       				if(remove_old) File.Delete(_log_trace_file);
 	       				else {
 	       					System.IO.FileInfo fiBK = new System.IO.FileInfo(_log_trace_file);
-							double bytes = ConvertBytesToMegabytes(fiBK.Length);
+							double megabytes = ConvertBytesToMegabytes(fiBK.Length);
 							string log_trace_folder = Path.GetDirectoryName(Path.GetFullPath(_log_trace_file));
 							string log_trace_filename = Path.GetFileNameWithoutExtension(_log_trace_file);
 							string log_trace_extension = Path.GetExtension(_log_trace_file);
 							
 							string log_bk;
-							if(mb_to_split_log>0 && bytes>mb_to_split_log) {
+							if(mb_to_split_log>0 && megabytes>mb_to_split_log) {
 								log_bk = Path.Combine(log_trace_folder, string.Format("{0}_{1}{2}",log_trace_filename,GetBKTimeStamp(),log_trace_extension));
 	       						File.Move(_log_trace_file ,log_bk);
 							}
