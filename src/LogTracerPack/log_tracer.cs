@@ -75,9 +75,7 @@ namespace LogTracerPack
 
        	
 			}
-			catch(Exception e) {
-
-				string temp = e.Message;
+			catch(Exception) {
 			}
 		}
 		
