@@ -109,7 +109,7 @@ namespace LogTracerPack
         		
         		if(showTimestamp) sMessage +=  string.Format("{0} ", sBkTimeStamp);
         		
-        		sMessage += (sMessage.Length>0?": ":"") + string.Format("{0}",message);
+        		sMessage += (sMessage.Length>0?": ":"") + message;
    
 
 
