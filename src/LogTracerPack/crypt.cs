@@ -41,7 +41,7 @@ namespace LogTracerPack
 
             keyb = LoadKey();
 
-            byte[] byts = System.Text.Encoding.UTF8.GetBytes(src.ToCharArray());
+            byte[] byts = System.Text.Encoding.UTF8.GetBytes(src);
 
             byte[] Result = new byte[0];
 
